@@ -63,8 +63,8 @@ namespace MandatoryValidation
 
         /// <summary>
         /// Fills and returns the same objMain instance: the converted dates, formula path, output
-        /// and error file paths, and isError. Errors are logged and swallowed, so the caller gets
-        /// objMain back either way.
+        /// and error file paths, and isError. Errors are logged and swallowed with isError set, so the
+        /// caller gets objMain back either way.
         /// </summary>
         public static ClsMandatoryValidationResponse MandatoryValidation(ClsMandatoryValidationResponse objMain, string javapath, string jarPath)
         {
@@ -153,7 +153,7 @@ namespace MandatoryValidation
                     // started, Process.Start throws the Win32Exception caught below.
                     p.StartInfo.FileName = "java";
                 }
-                p.StartInfo.Arguments = @" -jar " + jarPath + " \"" + strBase64Input + "\"";
+                p.StartInfo.Arguments = @" -jar """ + jarPath + "\" \"" + strBase64Input + "\"";
 
                 // CreateNoWindow only takes effect with UseShellExecute off.
                 p.StartInfo.UseShellExecute = false;
@@ -171,6 +171,7 @@ namespace MandatoryValidation
                 p.WaitForExit(nNonXBRLValidatorTimeout * 60 * 1000);
                 // A validator killed on timeout may leave no result file.
                 if (!p.HasExited) p.Kill();
+                p.Dispose();
 
                 // This fixed 20-second pause runs every time, even when the validator exited
                 // early, before the result file is looked for.
@@ -178,9 +179,10 @@ namespace MandatoryValidation
 
                 // Both names come from case-sensitive text replacement, e.g. ABC_OIM.json becomes
                 // ABC_FORMULA_DETAIL.json and ABC_Instance.xml becomes ABC_XBRLError.html. A path
-                // without the marker is left unchanged.
-                objMain.ProPubStrOutputFile = objMain.ProPubStrOIMjson.Replace("OIM.json", "FORMULA_DETAIL.json");
-                objMain.ErrorFilePath = objMain.ProPubStrInstFile.Replace("_Instance.xml", "_XBRLError.html");
+                // without the marker gets the suffix in place of its extension, e.g. ABC.xml becomes
+                // ABC_XBRLError.html, so neither input file is read or overwritten as a result.
+                objMain.ProPubStrOutputFile = objMain.ProPubStrOIMjson.Contains("OIM.json") ? objMain.ProPubStrOIMjson.Replace("OIM.json", "FORMULA_DETAIL.json") : Path.ChangeExtension(objMain.ProPubStrOIMjson, null) + "_FORMULA_DETAIL.json";
+                objMain.ErrorFilePath = objMain.ProPubStrInstFile.Contains("_Instance.xml") ? objMain.ProPubStrInstFile.Replace("_Instance.xml", "_XBRLError.html") : Path.ChangeExtension(objMain.ProPubStrInstFile, null) + "_XBRLError.html";
                 objMain.StrErrorFileName = Path.GetFileName(objMain.ErrorFilePath);
 
                 // No result file means no report, and isError stays false.
@@ -217,10 +219,12 @@ namespace MandatoryValidation
                 Console.WriteLine($"NativeErrorCode: {win32Ex.NativeErrorCode}");
                 Console.WriteLine("StackTrace: " + win32Ex.StackTrace);
                 Console.WriteLine("Source: " + win32Ex.Source);
+                objMain.isError = true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error in MandatoryValidation: " + ex.Message + "\n" + ex.StackTrace);
+                objMain.isError = true;
                 Console.WriteLine("Press any key to exit...");
                 Console.ReadKey();
             }

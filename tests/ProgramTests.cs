@@ -66,7 +66,7 @@ namespace MandatoryValidation.Tests
                 var result = Program.MandatoryValidation(input, Path.Combine(dir, "no-such-java"), JarPath);
 
                 Assert.Same(input, result);
-                Assert.False(result.isError);
+                Assert.True(result.isError);
             }
             finally
             {
@@ -75,18 +75,25 @@ namespace MandatoryValidation.Tests
             Assert.Contains("Win32Exception in MandatoryValidation", output.ToString());
         }
 
-        [Fact]
-        public void FailingFilingWritesReportOfFailedRule()
+        [Theory]
+        [InlineData("ABC_Instance.xml", "ABC_OIM.json", "jar")]
+        [InlineData("ABC.xml", "ABC.json", "jar folder")]
+        public void FailingFilingWritesReportOfFailedRule(string instanceName, string oimName, string jarFolder)
         {
+            string jar = Path.Combine(dir, jarFolder, "validator.jar");
+            Directory.CreateDirectory(Path.GetDirectoryName(jar));
+            File.Copy(JarPath, jar);
             // Cash is reported for a date after the filing's end date, so its rule fails.
             var input = Filing(
                 "{ \"f1\": { \"value\": \"Bank\", \"dimensions\": { \"concept\": \"r:Name\", \"period\": \"2024-04-01T00:00:00/2025-03-31T00:00:00\" } }," +
                 "  \"f2\": { \"value\": \"5\", \"dimensions\": { \"concept\": \"r:Cash\", \"period\": \"2025-04-01T00:00:00\" } } }",
-                "[" + Rule("r:Name", "T1", "E1") + "," + Rule("r:Cash", "T2", "E2") + "]");
+                "[" + Rule("r:Name", "T1", "E1") + "," + Rule("r:Cash", "T2", "E2") + "]", instanceName, oimName);
 
-            var result = Program.MandatoryValidation(input, "java", JarPath);
+            var result = Program.MandatoryValidation(input, "java", jar);
 
             Assert.True(result.isError);
+            Assert.StartsWith("<xbrl>", File.ReadAllText(Path.Combine(dir, instanceName)));
+            Assert.StartsWith("{ \"facts\"", File.ReadAllText(Path.Combine(dir, oimName)));
             string html = File.ReadAllText(Path.Combine(dir, "ABC_XBRLError.html"));
             Assert.Contains("<tr><td>1</td><td>T2</td><td>Sheet T2</td><td>E2</td><td>Message E2</td></tr></table>", html);
         }
@@ -113,21 +120,21 @@ namespace MandatoryValidation.Tests
 
         // Writes a filing for 2024-04-01 to 2025-03-31 into the temporary folder, and its rules into
         // <FileMandRepoPath>/<CimsId>/FORMULA-RULES, and returns the settings as Main would fill them.
-        ClsMandatoryValidationResponse Filing(string facts, string rules)
+        ClsMandatoryValidationResponse Filing(string facts, string rules, string instanceName = "ABC_Instance.xml", string oimName = "ABC_OIM.json")
         {
-            File.WriteAllText(Path.Combine(dir, "ABC_Instance.xml"),
+            File.WriteAllText(Path.Combine(dir, instanceName),
                 "<xbrl><context><period><startDate>2024-04-01</startDate><endDate>2025-03-31</endDate></period></context></xbrl>");
-            File.WriteAllText(Path.Combine(dir, "ABC_OIM.json"), "{ \"facts\": " + facts + " }");
+            File.WriteAllText(Path.Combine(dir, oimName), "{ \"facts\": " + facts + " }");
             string ruleFolder = Path.Combine(cimsId, "FORMULA-RULES");
             Directory.CreateDirectory(ruleFolder);
             File.WriteAllText(Path.Combine(ruleFolder, "rules.json"), rules);
             return new ClsMandatoryValidationResponse
             {
-                ProPubStrInstFile = Path.Combine(dir, "ABC_Instance.xml"),
+                ProPubStrInstFile = Path.Combine(dir, instanceName),
                 PropPubIntCimsId = cimsId,
                 ProPubStrStartDateAttribute = "startDate",
                 ProPubStrEndDateAttribute = "endDate",
-                ProPubStrOIMjson = Path.Combine(dir, "ABC_OIM.json"),
+                ProPubStrOIMjson = Path.Combine(dir, oimName),
                 ProPubStrFreq = "Yearly",
                 ProPubStrOutputPath = dir,
                 FillingNo = 1

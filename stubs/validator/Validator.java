@@ -49,7 +49,10 @@ public class Validator {
             result.addProperty("resultStatusCode", failed.size() == 0 ? "0" : "1");
             result.addProperty("resultStatusMessage", failed.size() == 0 ? "SUCCESS" : "FAILED");
             result.add("failedFormulaList", failed);
-            String name = oim.getFileName().toString().replace("OIM.json", "FORMULA_DETAIL.json");
+            // The result file's name is the one MandatoryValidation derives from the OIM file's name.
+            String oimName = oim.getFileName().toString();
+            String name = oimName.contains("OIM.json") ? oimName.replace("OIM.json", "FORMULA_DETAIL.json")
+                    : oimName.replaceFirst("\\.[^.]*$", "") + "_FORMULA_DETAIL.json";
             Files.write(Paths.get(input.get("resultOutputPath").getAsString(), name),
                     new Gson().toJson(result).getBytes(StandardCharsets.UTF_8));
         } catch (Exception e) {
