@@ -48,7 +48,7 @@ namespace MandatoryValidation
                     FillingNo = nFilingNumber,
                     ProPubStrFormulaFilePath = strFormulaFilePath
                 };
-                var vResult = MandatoryValidation(input, JavaPath, ValidatorJarPath);
+                MandatoryValidation(input, JavaPath, ValidatorJarPath);
 
                 Console.WriteLine("Validation Completed. Press any key to exit...");
                 Console.ReadKey();
@@ -82,7 +82,7 @@ namespace MandatoryValidation
                 // throws into the general catch.
                 if (DateAttribute != null)
                 {
-                    objMain.ProPubStrStartDate = DateAttribute.Value.ToString();
+                    objMain.ProPubStrStartDate = DateAttribute.Value;
 
                 }
                 else
@@ -92,7 +92,7 @@ namespace MandatoryValidation
 
                 if (EndDateAttribute != null)
                 {
-                    objMain.ProPubStrEndDate = EndDateAttribute.Value.ToString();
+                    objMain.ProPubStrEndDate = EndDateAttribute.Value;
                 }
                 else
                 {
@@ -261,8 +261,7 @@ namespace MandatoryValidation
                 }
                 sb.Append("</table></body></html>");
 
-                string text = sb.ToString();
-                File.WriteAllText(@filelocation, text);
+                File.WriteAllText(filelocation, sb.ToString());
             }
             catch (Exception ex)
             {
