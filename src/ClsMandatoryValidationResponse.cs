@@ -13,7 +13,7 @@ namespace MandatoryValidation
     public class ClsMandatoryValidationResponse
     {
         public string ProPubStrInstFile { get; set; }
-        public string PropPubIntCimsId { get; set; }
+        public string PropPubStrCimsId { get; set; }
         public string ProPubStrStartDateAttribute { get; set; }
         public string ProPubStrEndDateAttribute { get; set; }
         public string ProPubStrOIMjson { get; set; }

@@ -39,7 +39,7 @@ namespace MandatoryValidation
                 var input = new ClsMandatoryValidationResponse
                 {
                     ProPubStrInstFile = strInputFilePath,
-                    PropPubIntCimsId = strCimsId,
+                    PropPubStrCimsId = strCimsId,
                     ProPubStrStartDateAttribute = strStartDateAttribute,
                     ProPubStrEndDateAttribute = strEndDateAttribute,
                     ProPubStrOIMjson = strOimJsonPath,
@@ -76,13 +76,13 @@ namespace MandatoryValidation
 
                 XDocument document = XDocument.Load(objMain.ProPubStrInstFile);
                 // To Validate Start and End date attribute is present in ListOfreturns Xml file
-                XElement DateAttribute = document.Descendants().FirstOrDefault(e => e.Name.LocalName == objMain.ProPubStrStartDateAttribute);
+                XElement StartDateAttribute = document.Descendants().FirstOrDefault(e => e.Name.LocalName == objMain.ProPubStrStartDateAttribute);
                 XElement EndDateAttribute = document.Descendants().FirstOrDefault(e => e.Name.LocalName == objMain.ProPubStrEndDateAttribute);
                 // A missing element is only logged. Its date stays unset, and the parse below then
                 // throws into the general catch.
-                if (DateAttribute != null)
+                if (StartDateAttribute != null)
                 {
-                    objMain.ProPubStrStartDate = DateAttribute.Value;
+                    objMain.ProPubStrStartDate = StartDateAttribute.Value;
 
                 }
                 else
@@ -112,7 +112,7 @@ namespace MandatoryValidation
 
                 // A null CimsId throws here. The JSON below builds the same path, so keep the two
                 // in step.
-                objMain.ProPubStrFormulaFilePath = Path.Combine(strFormulaFileLocation, objMain.PropPubIntCimsId.ToString(), "FORMULA-RULES");
+                objMain.ProPubStrFormulaFilePath = Path.Combine(strFormulaFileLocation, objMain.PropPubStrCimsId.ToString(), "FORMULA-RULES");
 
                 // Property names become the JSON keys the validator reads. Dates go out as strings
                 // of epoch milliseconds. CimsId is sent as returnCode, and FillingNo fills both
@@ -123,9 +123,9 @@ namespace MandatoryValidation
                     endDateInLong = objMain.ProPubStrEndDate,
                     oimJsonAbsolutePath = objMain.ProPubStrOIMjson,
                     freqName = objMain.ProPubStrFreq,
-                    returnCode = objMain.PropPubIntCimsId,
+                    returnCode = objMain.PropPubStrCimsId,
                     fillingNumber = objMain.FillingNo,
-                    formulaFilePath = Path.Combine(strFormulaFileLocation, objMain.PropPubIntCimsId, "FORMULA-RULES"),
+                    formulaFilePath = Path.Combine(strFormulaFileLocation, objMain.PropPubStrCimsId, "FORMULA-RULES"),
                     resultOutputPath = objMain.ProPubStrOutputPath,
                     uploadId = objMain.FillingNo
                 };
@@ -188,9 +188,9 @@ namespace MandatoryValidation
                 // No result file means no report, and isError stays false.
                 if (File.Exists(objMain.ProPubStrOutputFile))
                 {
-                    string strXMLOutput = File.ReadAllText(objMain.ProPubStrOutputFile);
+                    string strJsonOutput = File.ReadAllText(objMain.ProPubStrOutputFile);
                     ClsMandatoryValidationResponse responseObj = new ClsMandatoryValidationResponse();
-                    MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(strXMLOutput));
+                    MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(strJsonOutput));
                     // DataContractJsonSerializer, not Json.NET, reads the result, so the exact
                     // property-name matching of the response class applies. Malformed JSON throws
                     // into the general catch.
@@ -209,7 +209,7 @@ namespace MandatoryValidation
                     {
                         objMain.isError = false;
                     }
-                    Console.WriteLine(strFileName + " MandatoryValidation response : " + strXMLOutput);
+                    Console.WriteLine(strFileName + " MandatoryValidation response : " + strJsonOutput);
                 }
             }
             catch (Win32Exception win32Ex)

@@ -131,7 +131,7 @@ namespace MandatoryValidation.Tests
             return new ClsMandatoryValidationResponse
             {
                 ProPubStrInstFile = Path.Combine(dir, instanceName),
-                PropPubIntCimsId = cimsId,
+                PropPubStrCimsId = cimsId,
                 ProPubStrStartDateAttribute = "startDate",
                 ProPubStrEndDateAttribute = "endDate",
                 ProPubStrOIMjson = Path.Combine(dir, oimName),
